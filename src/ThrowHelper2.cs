@@ -34,7 +34,7 @@ namespace Pribelio.Collections
 
         public static void ThrowArgumentOutOfRangeException_StartIndexMustBeFrom0ToArrayLength() => throw new ArgumentOutOfRangeException("startIndex", "Must be between 0 and array length.");
 
-        public static void ThrowArgumentException_ArrayTypeMismatch() => throw new ArgumentException("array", "The type of the array mistmaches.");
+        public static void ThrowArgumentException_ArrayTypeMismatch() => throw new ArgumentException("The type of the array mistmaches.", "array");
 
         /// <summary>
         /// Raised by the list enumerator when the version it captured at creation no longer matches

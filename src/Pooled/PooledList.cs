@@ -781,13 +781,9 @@ namespace Pribelio.Collections.Pooled
             {
                 // With no elements the list switches to the shared empty array.
                 if (s == 0) items = emptyArray;
-                else
-                {
-                    // Exact-size array, so Capacity equals Count afterwards.
-                    T[] newItems = new T[s];
-                    Array.Copy(array, newItems, s);
-                    items = newItems;
-                }
+                // Rented again from the pool, which may hand out a longer array, so Capacity can
+                // stay above Count afterwards.
+                else SetCapacity(s);
                 version++;
             }
         }
