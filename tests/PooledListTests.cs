@@ -33,8 +33,6 @@ namespace Pribelio.Collections.Tests
             PooledList<int> fromEnumerator = new PooledList<int>(Sequence(0, 40).GetEnumerator());
             Assert.Equal(Range(0, 40), fromSequence);
             Assert.Equal(Range(0, 40), fromEnumerator);
-            fromSequence.Dispose();
-            fromEnumerator.Dispose();
             Assert.Empty(Sequence(0, 0).ToPooledList());
         }
 
