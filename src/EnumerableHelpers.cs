@@ -39,6 +39,7 @@ namespace Pribelio.Collections
                     {
                         T[] newArray = ArrayPool<T>.Shared.Rent(count == 0 ? 4 : count * 2);
                         Array.Copy(array, newArray, count);
+                        Array.Clear(array, 0, count);
                         ArrayPool<T>.Shared.Return(array);
                         array = newArray;
                     }

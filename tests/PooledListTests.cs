@@ -1,4 +1,5 @@
 using System;
+using System.Buffers;
 using System.Collections;
 using System.Collections.Generic;
 using Pribelio.Collections.Pooled;
@@ -178,10 +179,15 @@ namespace Pribelio.Collections.Tests
             PooledList<int> empty = new PooledList<int>(20);
             empty.Capacity = 0;
             Assert.Equal(0, empty.Capacity);
+            // The pool hands back first the array last returned on this thread, so the list's next
+            // storage is known, and trimming it away must return it.
+            int[] pooled = ArrayPool<int>.Shared.Rent(4);
+            ArrayPool<int>.Shared.Return(pooled);
             empty.Add(1);
             empty.Clear();
             empty.TrimExcess();
             Assert.Equal(0, empty.Capacity);
+            Assert.Same(pooled, ArrayPool<int>.Shared.Rent(4));
         }
 
         [Fact]

@@ -154,6 +154,8 @@ namespace Pribelio.Collections.Pooled
             int s = size;
             T[] oldArray = items;
             if (s > 0) Array.Copy(oldArray, array, s);
+            // Cleared so the pool's next renter neither sees nor keeps alive the moved elements.
+            Array.Clear(oldArray, 0, s);
             ArrayPool<T>.Shared.Return(oldArray);
             items = array;
         }
@@ -779,8 +781,13 @@ namespace Pribelio.Collections.Pooled
             T[] array = items;
             if (s != array.Length)
             {
-                // With no elements the list switches to the shared empty array.
-                if (s == 0) items = emptyArray;
+                // With no elements the array goes back to the pool and the list switches to the
+                // shared empty array.
+                if (s == 0)
+                {
+                    ArrayPool<T>.Shared.Return(array);
+                    items = emptyArray;
+                }
                 // Rented again from the pool, which may hand out a longer array, so Capacity can
                 // stay above Count afterwards.
                 else SetCapacity(s);
