@@ -53,7 +53,7 @@ namespace Pribelio.Collections.Pooled
                 // Casting to uint turns a negative index into a very large value, so this single
                 // comparison rejects both index < 0 and index >= size.
                 if ((uint)index >= (uint)size)
-                    ThrowHelper2.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCountAndPositive();
+                    ThrowHelper.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCountAndPositive();
                 return items[index];
             }
             // Unlike the IList<T> setter, this setter leaves version unchanged, so an enumeration
@@ -62,7 +62,7 @@ namespace Pribelio.Collections.Pooled
             set
             {
                 if ((uint)index >= (uint)size)
-                    ThrowHelper2.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCountAndPositive();
+                    ThrowHelper.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCountAndPositive();
                 items[index] = value;
             }
         }
@@ -72,13 +72,13 @@ namespace Pribelio.Collections.Pooled
             get
             {
                 if ((uint)index >= (uint)size)
-                    ThrowHelper2.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCountAndPositive();
+                    ThrowHelper.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCountAndPositive();
                 return items[index];
             }
             set
             {
                 if ((uint)index >= (uint)size)
-                    ThrowHelper2.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCountAndPositive();
+                    ThrowHelper.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCountAndPositive();
                 items[index] = value;
                 // Replacing through the IList<T> view counts as a change and invalidates
                 // enumerators in progress.
@@ -91,7 +91,7 @@ namespace Pribelio.Collections.Pooled
             get
             {
                 if ((uint)index >= (uint)size)
-                    ThrowHelper2.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCountAndPositive();
+                    ThrowHelper.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCountAndPositive();
                 return items[index];
             }
         }
@@ -108,7 +108,7 @@ namespace Pribelio.Collections.Pooled
             set
             {
                 int s = size;
-                if (value < s) ThrowHelper2.ThrowArgumentOutOfRangeException_NewCapacityIsLowerThanCount();
+                if (value < s) ThrowHelper.ThrowArgumentOutOfRangeException_NewCapacityIsLowerThanCount();
 
                 T[] array = items;
                 if (value == array.Length) return;
@@ -194,7 +194,7 @@ namespace Pribelio.Collections.Pooled
         /// <param name="initialSize">Size of the initial array.</param>
         public PooledList(int initialSize)
         {
-            if (initialSize < 0) ThrowHelper2.ThrowArgumentOutOfRangeException_InitialSizeCannotBeNegative();
+            if (initialSize < 0) ThrowHelper.ThrowArgumentOutOfRangeException_InitialSizeCannotBeNegative();
             // Rent may return an array longer than initialSize, so Capacity can start above the
             // requested value.
             items = ArrayPool<T>.Shared.Rent(initialSize);
@@ -219,7 +219,7 @@ namespace Pribelio.Collections.Pooled
         /// <param name="elements">Initial elements of the <see cref="PooledList{T}"/>.</param>
         public PooledList(IEnumerable<T> elements)
         {
-            if (elements == null) ThrowHelper2.ThrowArgumentNullException_Elements();
+            if (elements == null) ThrowHelper.ThrowArgumentNullException_Elements();
             // The helper returns a pooled array that may be longer than the element count, so the
             // count comes back separately through size.
             items = EnumerableHelpers.ToArrayFromPool<IEnumerable<T>, T>(elements, out int size);
@@ -233,7 +233,7 @@ namespace Pribelio.Collections.Pooled
         /// <remarks>Dispose the <paramref name="elements"/> after finishing this method.</remarks>
         public PooledList(IEnumerator<T> elements)
         {
-            if (elements == null) ThrowHelper2.ThrowArgumentNullException_Elements();
+            if (elements == null) ThrowHelper.ThrowArgumentNullException_Elements();
             items = EnumerableHelpers.ToArrayFromPoolEnumerator<IEnumerator<T>, T>(elements, out int size);
             this.size = size;
         }
@@ -281,7 +281,7 @@ namespace Pribelio.Collections.Pooled
         /// <param name="elements">Elements to be added.</param>
         public void AddRange(params T[] elements)
         {
-            if (elements == null) ThrowHelper2.ThrowArgumentNullException_Elements();
+            if (elements == null) ThrowHelper.ThrowArgumentNullException_Elements();
             version++;
             // The capacity is reserved once for the whole array and filled with a single block
             // copy, instead of growing element by element.
@@ -313,7 +313,7 @@ namespace Pribelio.Collections.Pooled
         /// <remarks>Dispose the <paramref name="elements"/> after finishing this method.</remarks>
         public void AddRangeEnumerator(IEnumerator<T> elements)
         {
-            if (elements == null) ThrowHelper2.ThrowArgumentNullException_Elements();
+            if (elements == null) ThrowHelper.ThrowArgumentNullException_Elements();
             // The enumerator is disposed here even if MoveNext or Current throws, so the caller
             // hands over ownership of it.
             using (IEnumerator<T> enumerator = elements)
@@ -387,7 +387,7 @@ namespace Pribelio.Collections.Pooled
         {
             // Written as a subtraction so that index + count cannot overflow. For example, size 10
             // with index 7 allows count up to 3.
-            if (size - index < count) ThrowHelper2.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
+            if (size - index < count) ThrowHelper.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
             Array.Copy(items, index, array, startIndex, count);
         }
 
@@ -401,7 +401,7 @@ namespace Pribelio.Collections.Pooled
             // A destination array of an incompatible element type is reported as ArgumentException
             // instead of ArrayTypeMismatchException, the exception ICollection callers expect.
             try { Array.Copy(items, 0, array, arrayIndex, size); }
-            catch (ArrayTypeMismatchException) { ThrowHelper2.ThrowArgumentException_ArrayTypeMismatch(); }
+            catch (ArrayTypeMismatchException) { ThrowHelper.ThrowArgumentException_ArrayTypeMismatch(); }
         }
 
         /// <summary>
@@ -420,7 +420,7 @@ namespace Pribelio.Collections.Pooled
             if (index < 0) ThrowHelper.ThrowArgumentOutOfRangeException_IndexCannotBeNegative();
             if (count < 0) ThrowHelper.ThrowArgumentOutOfRangeException_CountCannotBeNegative();
             // Written as a subtraction to avoid overflowing index + count.
-            if (size - index < count) ThrowHelper2.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
+            if (size - index < count) ThrowHelper.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
             // The search is bounded to the range, so the unused pooled slots beyond size never
             // take part.
             return Array.BinarySearch(items, index, count, item, comparer);
@@ -440,7 +440,7 @@ namespace Pribelio.Collections.Pooled
         {
             if (index < 0) ThrowHelper.ThrowArgumentOutOfRangeException_IndexCannotBeNegative();
             if (count < 0) ThrowHelper.ThrowArgumentOutOfRangeException_CountCannotBeNegative();
-            if (size - index < count) ThrowHelper2.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
+            if (size - index < count) ThrowHelper.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
             return Array.BinarySearch(items, index, count, item);
         }
 
@@ -480,7 +480,7 @@ namespace Pribelio.Collections.Pooled
         public int IndexOf(T item, int index)
         {
             // index equal to size is allowed and searches zero elements, returning -1.
-            if (index > size) ThrowHelper2.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCount();
+            if (index > size) ThrowHelper.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCount();
             return Array.IndexOf(items, item, index, size - index);
         }
 
@@ -494,10 +494,10 @@ namespace Pribelio.Collections.Pooled
         /// <exception cref="ArgumentOutOfRangeException">Thrown when <paramref name="index"/> is greater than current length of <see cref="PooledList{T}"/>.</exception>
         public int IndexOf(T item, int index, int count)
         {
-            if (index > size) ThrowHelper2.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCount();
+            if (index > size) ThrowHelper.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCount();
             if (count < 0) ThrowHelper.ThrowArgumentOutOfRangeException_CountCannotBeNegative();
             // Written as size - count to avoid overflowing index + count.
-            if (index > size - count) ThrowHelper2.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
+            if (index > size - count) ThrowHelper.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
             return Array.IndexOf(items, item, index, count);
         }
 
@@ -509,7 +509,7 @@ namespace Pribelio.Collections.Pooled
         /// <exception cref="ArgumentOutOfRangeException">Thrown when <paramref name="index"/> is greater than currnet length of <see cref="PooledList{T}"/>.</exception>
         public void Insert(int index, T item)
         {
-            if (index > size) ThrowHelper2.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
+            if (index > size) ThrowHelper.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
             // Growing must happen before the shift, because the shift writes one slot past the
             // current last element.
             if (size == items.Length) Grow();
@@ -531,7 +531,7 @@ namespace Pribelio.Collections.Pooled
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void InsertRange(int index, params T[] elements)
         {
-            if (elements == null) ThrowHelper2.ThrowArgumentNullException_Elements();
+            if (elements == null) ThrowHelper.ThrowArgumentNullException_Elements();
             InsertRangeInner(index, elements);
         }
 
@@ -545,7 +545,7 @@ namespace Pribelio.Collections.Pooled
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void InsertRange(int index, IEnumerable<T> elements)
         {
-            if (elements == null) ThrowHelper2.ThrowArgumentNullException_Elements();
+            if (elements == null) ThrowHelper.ThrowArgumentNullException_Elements();
             InsertRangeInner(index, elements);
         }
 
@@ -562,8 +562,8 @@ namespace Pribelio.Collections.Pooled
 
         private void InsertRangeInner<U>(int index, U elements) where U : IEnumerable<T>
         {
-            if (elements == null) ThrowHelper2.ThrowArgumentNullException_Collection();
-            if (index > size) ThrowHelper2.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCount();
+            if (elements == null) ThrowHelper.ThrowArgumentNullException_Collection();
+            if (index > size) ThrowHelper.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCount();
 
             // For a collection the count is known, so space is reserved once and the tail is
             // shifted once. Other sequences fall through to inserting one element at a time.
@@ -605,7 +605,7 @@ namespace Pribelio.Collections.Pooled
         /// <exception cref="ArgumentNullException">Thrown when <paramref name="elements"/> is null.</exception>
         public void InsertRange(int index, ReadOnlySpan<T> elements)
         {
-            if (index > size) ThrowHelper2.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCount();
+            if (index > size) ThrowHelper.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCount();
 
             int numberOfElementsInserting = elements.Length;
             if (numberOfElementsInserting > 0)
@@ -660,7 +660,7 @@ namespace Pribelio.Collections.Pooled
             int s = size;
             // The element after index shifts into its slot, and the old last slot is reset to
             // default.
-            if (index >= s) ThrowHelper2.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCount();
+            if (index >= s) ThrowHelper.ThrowArgumentOutOfRangeException_IndexMustBeLowerThanCount();
             size = --s;
             if (index < s) Array.Copy(items, index + 1, items, index, s - index);
             items[s] = default;
@@ -681,7 +681,7 @@ namespace Pribelio.Collections.Pooled
             int s = size;
             // Example: size 10, index 2 and count 3 leave size 7. Elements 5..9 move to 2..6, and
             // slots 7..9 are cleared.
-            if (s - index < count) ThrowHelper2.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
+            if (s - index < count) ThrowHelper.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
             if (count > 0)
             {
                 s -= count;
@@ -713,7 +713,7 @@ namespace Pribelio.Collections.Pooled
         {
             if (index < 0) ThrowHelper.ThrowArgumentOutOfRangeException_IndexCannotBeNegative();
             if (count < 0) ThrowHelper.ThrowArgumentOutOfRangeException_CountCannotBeNegative();
-            if (size - index < count) ThrowHelper2.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
+            if (size - index < count) ThrowHelper.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
             // A range of 0 or 1 element is already in order, but version still changes.
             if (count > 1)
                 Array.Reverse(items, index, count);
@@ -747,7 +747,7 @@ namespace Pribelio.Collections.Pooled
         {
             if (index < 0) ThrowHelper.ThrowArgumentOutOfRangeException_IndexCannotBeNegative();
             if (count < 0) ThrowHelper.ThrowArgumentOutOfRangeException_CountCannotBeNegative();
-            if (size - index < count) ThrowHelper2.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
+            if (size - index < count) ThrowHelper.ThrowArgumentOutOfRangeException_SumOfIndexAndCountMustBeLowerThanCount();
             // A range of 0 or 1 element is already sorted, so Array.Sort is skipped, but version
             // still changes.
             if (count > 1)
@@ -871,7 +871,7 @@ namespace Pribelio.Collections.Pooled
 
             private bool MoveNextRare()
             {
-                if (version != list.version) ThrowHelper2.ThrowInvalidOperationException_EnumerationFailedVersion();
+                if (version != list.version) ThrowHelper.ThrowInvalidOperationException_EnumerationFailedVersion();
                 // Parking index past size makes every later MoveNext fail the bounds check again,
                 // and Current reads as default after the end.
                 index = list.size + 1;
@@ -887,7 +887,7 @@ namespace Pribelio.Collections.Pooled
             {
                 // Reset also refuses to restart once the list has changed, since the snapshot
                 // version would no longer match.
-                if (version != list.version) ThrowHelper2.ThrowInvalidOperationException_EnumerationFailedVersion();
+                if (version != list.version) ThrowHelper.ThrowInvalidOperationException_EnumerationFailedVersion();
                 index = 0;
                 current = default;
             }
