@@ -222,8 +222,7 @@ namespace Pribelio.Collections.Pooled
             if (elements == null) ThrowHelper.ThrowArgumentNullException_Elements();
             // The helper returns a pooled array that may be longer than the element count, so the
             // count comes back separately through size.
-            items = EnumerableHelpers.ToArrayFromPool<IEnumerable<T>, T>(elements, out int size);
-            this.size = size;
+            items = EnumerableHelpers.ToArrayFromPool<IEnumerable<T>, T>(elements, out size);
         }
 
         /// <summary>
@@ -234,8 +233,7 @@ namespace Pribelio.Collections.Pooled
         public PooledList(IEnumerator<T> elements)
         {
             if (elements == null) ThrowHelper.ThrowArgumentNullException_Elements();
-            items = EnumerableHelpers.ToArrayFromPoolEnumerator<IEnumerator<T>, T>(elements, out int size);
-            this.size = size;
+            items = EnumerableHelpers.ToArrayFromPoolEnumerator<IEnumerator<T>, T>(elements, out size);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -820,10 +818,10 @@ namespace Pribelio.Collections.Pooled
             // never refers to an array it has handed back. Only the used slots need clearing,
             // because the removal paths keep the rest at default.
             T[] array = items;
-            int a = size;
+            int s = size;
             size = 0;
             items = emptyArray;
-            Array.Clear(array, 0, a);
+            Array.Clear(array, 0, s);
             ArrayPool<T>.Shared.Return(array);
         }
 
