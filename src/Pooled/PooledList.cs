@@ -164,8 +164,8 @@ namespace Pribelio.Collections.Pooled
         {
             T[] array = items;
             // Capacity rule works as following :
-            // 1. If array is empty, use this.
-            // 2. Else, double its size. 
+            // 1. If array is empty, use DefaultCapacity.
+            // 2. Else, double its size.
             // 3. Avoid the list to grow bigger than maximum possible capacity.
             int newCapacity = array.Length == 0 ? DefaultCapacity : array.Length * GrowFactor;
             // The uint cast also catches a doubling that overflowed to a negative int, clamping it
